@@ -174,10 +174,7 @@ public class EffectList
 
     public void Create(Vector3 basePos, Quaternion baseRot, Transform baseParent, float scale, int variant, ZDOID targetZdo)
     {
-        foreach (var prefab in m_effectPrefabs)
-        {
-            Object.Instantiate(prefab, basePos, baseRot);
-        }
+        foreach (var prefab in m_effectPrefabs) Object.Instantiate(prefab, basePos, baseRot);
     }
 }
 
@@ -193,10 +190,7 @@ public static class StringExtensionMethods
         unchecked
         {
             int hash = (int)2166136261;
-            foreach (char c in text)
-            {
-                hash = (hash ^ c) * 16777619;
-            }
+            foreach (char c in text) hash = (hash ^ c) * 16777619;
             return hash;
         }
     }
@@ -207,21 +201,15 @@ public static class World
 {
     public static Heightmap Terrain;
 
-    // Clears the scene, then builds the managers with their prefabs and a live terrain patch around the origin.
+    // Clears the scene first.
     public static void Create()
     {
-        foreach (var live in GameObject.s_live.ToArray())
-        {
-            Object.Destroy(live);
-        }
+        foreach (var live in GameObject.s_live.ToArray()) Object.Destroy(live);
         var main = new GameObject("_GameMain");
         main.AddComponent<ZNet>();
         var scene = main.AddComponent<ZNetScene>();
         var db = main.AddComponent<ObjectDB>();
-        foreach (string name in new[] { "vfx_Place_digg", "sfx_build_hoe", "vfx_boar_eat", "fx_boar_pet" })
-        {
-            scene.m_prefabs.Add(new GameObject(name, false));
-        }
+        foreach (string name in new[] { "vfx_Place_digg", "sfx_build_hoe", "vfx_boar_eat", "fx_boar_pet" }) scene.m_prefabs.Add(new GameObject(name, false));
         foreach (string name in new[] { "Mushroom", "MushroomYellow" })
         {
             var item = Prefab(scene, name, "item", new Vector3(0f, 0f, 0f), new Vector3(0.3f, 0.3f, 0.3f));
@@ -238,10 +226,7 @@ public static class World
             boar.AddComponent<ZNetView>();
             boar.AddComponent<ZSyncAnimation>();
             boar.AddComponent<Animator>();
-            if (name == "Boar_piggy")
-            {
-                boar.AddComponent<Growup>();
-            }
+            if (name == "Boar_piggy") boar.AddComponent<Growup>();
         }
         Prefab(scene, "wood_floor", "piece", new Vector3(0f, -0.1f, 0f), new Vector3(2f, 0.2f, 2f)).AddComponent<Piece>();
 
@@ -256,10 +241,7 @@ public static class World
     // Paints the whole terrain patch as a paved road.
     public static void PaveRoad()
     {
-        for (int i = 0; i < Terrain.m_paintMask.Length; i++)
-        {
-            Terrain.m_paintMask[i] = new Color(0f, 0f, 1f, 1f);
-        }
+        for (int i = 0; i < Terrain.m_paintMask.Length; i++) Terrain.m_paintMask[i] = new Color(0f, 0f, 1f, 1f);
     }
 
     private static GameObject Prefab(ZNetScene scene, string name, string layer, Vector3 center, Vector3 size)

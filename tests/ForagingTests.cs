@@ -49,11 +49,6 @@ namespace TruffleBoars.Tests
             return Object.FindObjectsOfType<ItemDrop>().Where(d => Vector3.Distance(d.transform.position, boar.transform.position) < 2f).Select(d => Utils.GetPrefabName(d.gameObject)).ToArray();
         }
 
-        private static int Live(string prefab)
-        {
-            return Object.FindObjectsOfType<GameObject>().Count(o => o.name == prefab + "(Clone)");
-        }
-
         [Fact]
         public void BoarsAndPigletsGetAForagerAndSettingsComeFromTheConfigFile()
         {
@@ -200,7 +195,7 @@ namespace TruffleBoars.Tests
             new[] { Plugin.SpawnDirtParticles, Plugin.PlayDigSound, Plugin.ShowHeartEffect }[off].Value = false;
             Boar();
             Time.RunFrames(50f);
-            Assert.Equal(new[] { 2, 2, 1 }.Select((perDig, i) => i == off ? 0 : perDig), new[] { "vfx_Place_digg", "sfx_build_hoe", "fx_boar_pet" }.Select(Live));
+            Assert.Equal(new[] { 2, 2, 1 }.Select((perDig, i) => i == off ? 0 : perDig), new[] { "vfx_Place_digg", "sfx_build_hoe", "fx_boar_pet" }.Select(p => Object.FindObjectsOfType<GameObject>().Count(o => o.name == p + "(Clone)")));
         }
 
         [Fact]
