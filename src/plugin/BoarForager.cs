@@ -333,9 +333,7 @@ namespace TruffleBoars
             }
 
             Vector3 rayOrigin = transform.position + Vector3.up * 0.7f;
-            int terrainLayer = LayerMask.GetMask("terrain");
-            int pieceLayer = LayerMask.GetMask("piece");
-            int mask = terrainLayer | pieceLayer | LayerMask.GetMask("Default", "static_solid");
+            int mask = LayerMask.GetMask("terrain", "piece", "Default", "static_solid");
 
             int count = Physics.RaycastNonAlloc(rayOrigin, Vector3.down, s_raycastBuffer, 2.5f, mask, QueryTriggerInteraction.Ignore);
             if (count > 1)
@@ -558,9 +556,9 @@ namespace TruffleBoars
         private Vector3 GetGroundSnoutPosition()
         {
             Vector3 snoutRayStart = transform.position + transform.forward * 0.75f;
-            int terrainLayer = LayerMask.GetMask("terrain", "piece", "Default", "static_solid");
+            int mask = LayerMask.GetMask("terrain", "piece", "Default", "static_solid");
 
-            int count = Physics.RaycastNonAlloc(snoutRayStart + Vector3.up * 1.0f, Vector3.down, s_raycastBuffer, 2.5f, terrainLayer, QueryTriggerInteraction.Ignore);
+            int count = Physics.RaycastNonAlloc(snoutRayStart + Vector3.up, Vector3.down, s_raycastBuffer, 2.5f, mask, QueryTriggerInteraction.Ignore);
             if (count > 1)
             {
                 Array.Sort(s_raycastBuffer, 0, count, s_hitDistanceComparer);
