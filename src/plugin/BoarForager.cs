@@ -274,8 +274,8 @@ namespace TruffleBoars
                 : UnityEngine.Random.Range(minInterval, maxInterval);
 
             // Apply star level multiplier (minimum 20% of configured interval)
-            float reductionPercent = Mathf.Clamp(Plugin.StarCooldownReductionPercent.Value, 0f, 40f) / 100f;
-            float multiplier = Mathf.Max(0.2f, 1f - (reductionPercent * starLevel));
+            float reductionPerStar = Mathf.Clamp(Plugin.StarCooldownReductionPercent.Value, 0f, 40f) / 100f;
+            float multiplier = Mathf.Max(0.2f, 1f - (reductionPerStar * starLevel));
 
             float finalIntervalSec = baseInterval * multiplier;
             DateTime now = ZNet.instance != null ? ZNet.instance.GetTime() : DateTime.UtcNow;
@@ -428,11 +428,11 @@ namespace TruffleBoars
             float radius = Mathf.Max(1f, Plugin.NearbyScanRadius.Value);
             int itemLayer = LayerMask.GetMask("item");
 
-            int colliders = Physics.OverlapSphereNonAlloc(pos, radius, s_itemScanBuffer, itemLayer, QueryTriggerInteraction.Ignore);
+            int colliderCount = Physics.OverlapSphereNonAlloc(pos, radius, s_itemScanBuffer, itemLayer, QueryTriggerInteraction.Ignore);
             try
             {
                 var scannedItems = new HashSet<ItemDrop>();
-                for (int i = 0; i < colliders; i++)
+                for (int i = 0; i < colliderCount; i++)
                 {
                     var col = s_itemScanBuffer[i];
                     if (col == null) continue;
@@ -461,7 +461,7 @@ namespace TruffleBoars
             }
             finally
             {
-                Array.Clear(s_itemScanBuffer, 0, colliders);
+                Array.Clear(s_itemScanBuffer, 0, colliderCount);
             }
 
             return false;
@@ -680,8 +680,6 @@ namespace TruffleBoars
                 }
             }
 
-            int boarWorldLevel = Game.m_worldLevel;
-
             for (int i = 0; i < count; i++)
             {
                 Vector3 offset = count > 1
@@ -697,7 +695,7 @@ namespace TruffleBoars
                 var itemDrop = drop.GetComponent<ItemDrop>();
                 if (itemDrop != null)
                 {
-                    itemDrop.m_itemData.m_worldLevel = (byte)boarWorldLevel;
+                    itemDrop.m_itemData.m_worldLevel = (byte)Game.m_worldLevel;
                 }
 
                 // Physics vertical launch
