@@ -220,7 +220,7 @@ namespace TruffleBoars
                 return;
             }
 
-            // Environment and distance constraints
+            // Ground and nearby item constraints
             if (!CanForageOnCurrentGround(out Vector3 groundPos))
             {
                 m_retryTimer = UnityEngine.Random.Range(5f, 15f);
@@ -361,7 +361,7 @@ namespace TruffleBoars
                         groundPos = hit.point;
                         return true;
                     }
-                    return false; // Cover and stop
+                    return false; // Built-over ground: stop
                 }
 
                 var hmap = hit.collider.GetComponentInParent<Heightmap>();
@@ -505,7 +505,7 @@ namespace TruffleBoars
                 m_monsterAi.m_pauseTimer = 3.5f;
             }
 
-            // Calculate snout position snapped to actual terrain surface under mouth to prevent floating balls
+            // Calculate snout position snapped to actual terrain surface under mouth to prevent floating drops
             Vector3 snoutPos = GetGroundSnoutPosition();
 
             if (m_animator != null)
@@ -533,7 +533,7 @@ namespace TruffleBoars
 
             PlayDigEffectsLocal(snoutPos);
 
-            // Stage 3: Reveal item & gross-up wrap-up (0.7s)
+            // Stage 3: Reveal item (0.7s)
             yield return new WaitForSeconds(0.7f);
             if (!CanContinueForaging(groundPos))
             {
